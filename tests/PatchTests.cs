@@ -94,6 +94,24 @@ namespace ISD_Lasers.Tests
 		}
 
 		[Fact]
+		public void BackWalksFromThePatchPageToTheDisclaimer()
+		{
+			using (frmISD form = new frmISD())
+			{
+				ToPathPage(form);
+				Wizard.Click(form, "cmdNext");
+				Wizard.Click(form, "cmdBack");
+				Assert.Equal(3, form.Page);
+				Assert.True(form.Controls["txtPath"].Visible);
+				Assert.False(form.Controls["lblPatch"].Visible);
+				Wizard.Click(form, "cmdBack");
+				Assert.Equal(2, form.Page);
+				Assert.True(form.Controls["chkDisc"].Visible);
+				Assert.False(form.Controls["txtPath"].Visible);
+			}
+		}
+
+		[Fact]
 		public void BrowsePutsTheChosenExeInThePathBox()
 		{
 			string other = Path.Combine(dir, "other", "TIE95.exe");
