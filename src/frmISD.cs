@@ -470,14 +470,22 @@ namespace ISD_Lasers
 
 		private void Uninst()
 		{
-			// Relies on the current directory set in Backup, so "TIE95.exe" is the game program.
-			File.Copy(@"Backup\ISD_Lasers\TIE95.exe", "TIE95.exe", true);
-			// Removing the backup lets the next run install instead of offering to uninstall.
-			File.Delete(@"Backup\ISD_Lasers\TIE95.exe");
-			Directory.Delete(@"Backup\ISD_Lasers");
-			cmdFinish.Enabled = true;
-			cmdCancel.Enabled = false;
-			lblPatch.Text = "Uninstall successful. Hit 'Finish' to exit.";
+			try
+			{
+				// Relies on the current directory set in Backup, so "TIE95.exe" is the game program.
+				File.Copy(@"Backup\ISD_Lasers\TIE95.exe", "TIE95.exe", true);
+				// Removing the backup lets the next run install instead of offering to uninstall.
+				File.Delete(@"Backup\ISD_Lasers\TIE95.exe");
+				Directory.Delete(@"Backup\ISD_Lasers");
+				cmdFinish.Enabled = true;
+				cmdCancel.Enabled = false;
+				lblPatch.Text = "Uninstall successful. Hit 'Finish' to exit.";
+			}
+			catch(Exception e)
+			{
+				MessageBox.Show(e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				CmdBackClick("Uninstall error", new EventArgs());
+			}
 		}
 	}
 }

@@ -163,6 +163,10 @@ namespace ISD_Lasers.Tests
 			Assert.Equal(Game(0xAA, false), File.ReadAllBytes(exe));
 			Assert.False(File.Exists(backup));
 			Assert.False(Directory.Exists(Path.Combine(dir, @"Backup\ISD_Lasers")));
+			//Yes with the saved exe missing shows the error and leaves the exe as it is
+			Directory.CreateDirectory(Path.Combine(dir, @"Backup\ISD_Lasers"));
+			Assert.Equal("Error", Install(DialogResult.Yes));
+			Assert.Equal(Game(0xAA, false), File.ReadAllBytes(exe));
 		}
 
 		[Fact]

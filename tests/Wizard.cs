@@ -18,7 +18,7 @@ namespace ISD_Lasers.Tests
 			((CheckBox)form.Controls["chkDisc"]).Checked = agree;
 		}
 
-		//Runs the action while a timer hands the first dialog it opens to reply; returns that dialog's caption, or null when none opened
+		//Runs the action while a timer hands each dialog it opens to reply; returns the last one's caption, or null when none opened
 		public static string Dialog(Action action, Action<Form> reply)
 		{
 			string caption = null;
@@ -29,7 +29,6 @@ namespace ISD_Lasers.Tests
 				foreach (Form dialog in Application.OpenForms)
 					if (!(dialog is frmISD))
 					{
-						timer.Stop();
 						caption = dialog.Text;
 						reply(dialog);
 						//Replying closes the dialog, which changes the collection
@@ -37,9 +36,14 @@ namespace ISD_Lasers.Tests
 					}
 			};
 			timer.Start();
-			action();
-			timer.Stop();
-			timer.Dispose();
+			try
+			{
+				action();
+			}
+			finally
+			{
+				timer.Dispose();
+			}
 			return caption;
 		}
 
