@@ -340,6 +340,7 @@ namespace ISD_Lasers
 						else
 						{
 							txtPath.Text = myKey.GetValue("Executable").ToString();
+							myKey.Close();
 						}
 					txtDisc.Visible = false;
 					chkDisc.Visible = false;
