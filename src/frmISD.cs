@@ -286,6 +286,7 @@ namespace ISD_Lasers
 					//Previously working on the finish page - back to the path page
 				case 5:
 					lblPatch.Visible = false;
+					lblPatch.Text = "TIE95.exe will be patched now.  Press 'Next' to continue...";
 					cmdNext.Enabled = true;
 					txtPath.Visible = true;
 					lblPath.Visible = true;
