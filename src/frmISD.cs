@@ -384,36 +384,38 @@ namespace ISD_Lasers
 			lblPatch.Text = "Patching...";
 			try
 			{								
-				FileStream fsTIE = File.OpenWrite(txtPath.Text);
+				using (FileStream fsTIE = File.OpenWrite(txtPath.Text))
+				{
 				
-				// Each WriteByte advances Position by one, so consecutive writes fill adjacent
-				// bytes, e.g. 0xEE833 then 0xEE834. OpenWrite does not truncate, so only the
-				// listed bytes change.
-				fsTIE.Position = 0xDD89D;
-				fsTIE.WriteByte(0x36);
+					// Each WriteByte advances Position by one, so consecutive writes fill adjacent
+					// bytes, e.g. 0xEE833 then 0xEE834. OpenWrite does not truncate, so only the
+					// listed bytes change.
+					fsTIE.Position = 0xDD89D;
+					fsTIE.WriteByte(0x36);
 
-				fsTIE.Position = 0xEE831;
-				fsTIE.WriteByte(0x35);
-				fsTIE.Position = 0xEE833;
-				fsTIE.WriteByte(0x57);
-				fsTIE.WriteByte(0x03);
+					fsTIE.Position = 0xEE831;
+					fsTIE.WriteByte(0x35);
+					fsTIE.Position = 0xEE833;
+					fsTIE.WriteByte(0x57);
+					fsTIE.WriteByte(0x03);
 
-				fsTIE.Position = 0xEE847;
-				fsTIE.WriteByte(0x34);
-				fsTIE.WriteByte(0x00);
-				fsTIE.WriteByte(0x45);
+					fsTIE.Position = 0xEE847;
+					fsTIE.WriteByte(0x34);
+					fsTIE.WriteByte(0x00);
+					fsTIE.WriteByte(0x45);
 
-				fsTIE.Position = 0xEE84B;
-				fsTIE.WriteByte(0x21);
+					fsTIE.Position = 0xEE84B;
+					fsTIE.WriteByte(0x21);
 
-				fsTIE.Position = 0xEE84D;
-				fsTIE.WriteByte(0x04);
-				fsTIE.WriteByte(0x00);
-				fsTIE.WriteByte(0xFA);
-				fsTIE.WriteByte(0x00);
-				fsTIE.WriteByte(0x7D);
+					fsTIE.Position = 0xEE84D;
+					fsTIE.WriteByte(0x04);
+					fsTIE.WriteByte(0x00);
+					fsTIE.WriteByte(0xFA);
+					fsTIE.WriteByte(0x00);
+					fsTIE.WriteByte(0x7D);
 				
-				fsTIE.Close();
+					fsTIE.Close();
+				}
 				cmdFinish.Enabled = true;
 				// Once patched, only Finish exits.
 				cmdCancel.Enabled = false;
