@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -120,6 +121,9 @@ namespace ISD_Lasers.Tests
 			using (frmISD form = new frmISD())
 			{
 				ToPathPage(form);
+				//Mono's dialog opens in the folder it last used, kept in the user's home; a run from a clone since deleted left one that is gone
+				OpenFileDialog openTIE = (OpenFileDialog)typeof(frmISD).GetField("openTIE", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+				openTIE.InitialDirectory = workingDir;
 				Wizard.Dialog(delegate { Wizard.Click(form, "cmdOpen"); }, delegate(Form dialog)
 				{
 					foreach (Control control in dialog.Controls)
